@@ -278,7 +278,7 @@ namespace ARAS.TioTestTool
                     // still up after the send.
                     if (message.IPMessage != "")
                     {
-                        tioConnector.Send(message.IPMessage);
+                        tioConnector.Send(Helper.ReplaceAsciiSymbols(message.IPMessage));
                         if (storyboardTxLED != null && tioConnector.IsConnected)
                         { storyboardTxLED.Begin(); }
                     }
@@ -313,7 +313,7 @@ namespace ARAS.TioTestTool
         {
             try
             {
-                // Inserts the tag text, such as "<STX>", at the caret and moves the caret past it.
+                // Inserts the tag text, such as "[STX]", at the caret and moves the caret past it.
                 var text = ((Button)sender).Tag.ToString() ?? "";
                 var index = tb_InContextMode.CaretIndex;
                 if (tb_InContextMode != null)

@@ -74,6 +74,29 @@ namespace ARAS.TioTestTool
             }
         }
 
+        [Fact]
+        public void ControlSymbolsGoOutAsControlBytes()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var client = new TelnetClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+            try
+            {
+                client.Connect();
+                using var peer = listener.AcceptTcpClient();
+                WaitFor(() => client.IsConnected);
+                client.Send(Helper.ReplaceAsciiSymbols("[STX]abc[ETX]"));
+                string got = Read(peer, 5);
+                Assert.Equal("\u0002abc\u0003", got);
+                Assert.Equal("[STX]abc[ETX]", Helper.GetTextWithAscii(got));
+            }
+            finally
+            {
+                client.DisConnect();
+                listener.Stop();
+            }
+        }
+
         static int FreePort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
