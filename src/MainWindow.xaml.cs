@@ -223,7 +223,7 @@ namespace ARAS.TioTestTool
         {
             Dispatcher?.Invoke(new Action(() =>
             {
-                storyboardRxLED.Begin();
+                storyboardRxLED.Begin(this);
                 logDump.WriteToLog(Message);
             }));
         }
@@ -280,7 +280,7 @@ namespace ARAS.TioTestTool
                     {
                         tioConnector.Send(Helper.ReplaceAsciiSymbols(message.IPMessage));
                         if (storyboardTxLED != null && tioConnector.IsConnected)
-                        { storyboardTxLED.Begin(); }
+                        { storyboardTxLED.Begin(this); }
                     }
                 }
                 catch
