@@ -58,7 +58,7 @@ namespace ARAS.TioTestTool
             string s = "";
             foreach (char c in Text)
             {
-                if ((byte)c < 32)
+                if (c < 32)
                 {
                     s += AsciiSymbols.FirstOrDefault(x => x.Value == (byte)c).Key;
                 }

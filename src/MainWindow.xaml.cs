@@ -233,17 +233,21 @@ namespace ARAS.TioTestTool
             {
                 tioConnector.DisConnect();
 
-                // Messages and the connection config are saved on close; any failure here is
-                // swallowed silently.
+                // Messages and the connection config are saved on close; a failure is shown, and the
+                // log window is shut down either way so the process can end.
                 Helper.Save(tioConnector, Messages.ToList());
 
                 AppLifeSign.LifeSignDone -= AppLifeSign_LifeSignDone;
                 demoTimer.Elapsed -= DemoTimer_Elapsed;
-
+            }
+            catch (Exception exc)
+            {
+                MessageBox.Show(exc.Message, "Opslaan mislukt", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
                 logDump.ShutDown();
             }
-            catch
-            { }
             
 
         }
@@ -283,8 +287,10 @@ namespace ARAS.TioTestTool
                         { storyboardTxLED.Begin(this); }
                     }
                 }
-                catch
-                { }
+                catch (Exception exc)
+                {
+                    MessageBox.Show(exc.Message, "Verzenden mislukt", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
             }
         }
 

@@ -94,9 +94,8 @@ namespace ARAS.TioTestTool
 
             TelnetServerClient clientConnection = new TelnetServerClient(client);
 
-            // Client threads remove themselves from this list, so it is changed by several threads
-            // without locking.
-            telnetClients.Add(clientConnection);
+            // Client threads remove themselves from this list, so every use of it locks it.
+            lock (telnetClients) telnetClients.Add(clientConnection);
             clientConnection.DataReceivedEvent += TelClient_DataReceivedEvent;
             clientConnection.DisconnectedEvent += TelClient_DisconnectedEvent;
 
@@ -138,7 +137,7 @@ namespace ARAS.TioTestTool
 
       try
       {
-        telnetClients.Remove(tsc);
+        lock (telnetClients) telnetClients.Remove(tsc);
         // Connected reports that clients remain; Disconnected means none are left.
         if (telnetClients.Count == 0) CreateConnectedEvent(ConnectionState.Disconnected);
         else CreateConnectedEvent(ConnectionState.Connected);
@@ -248,9 +247,12 @@ namespace ARAS.TioTestTool
 
     public void Send(string IPMessage)
     {
-      foreach (TelnetServerClient tsc in telnetClients)
+      lock (telnetClients)
       {
-        tsc.Send(IPMessage);
+        foreach (TelnetServerClient tsc in telnetClients)
+        {
+          tsc.Send(IPMessage);
+        }
       }
     }
 
@@ -258,15 +260,18 @@ namespace ARAS.TioTestTool
     {
       // Handlers are detached here, so clients closed this way do not raise the server's
       // disconnect events.
-      foreach(TelnetServerClient tsc in telnetClients)
+      lock (telnetClients)
       {
-        tsc.Disconnect();
-        tsc.DataReceivedEvent -= TelClient_DataReceivedEvent;
-        tsc.DisconnectedEvent -= TelClient_DisconnectedEvent;
-      }
+        foreach(TelnetServerClient tsc in telnetClients)
+        {
+          tsc.Disconnect();
+          tsc.DataReceivedEvent -= TelClient_DataReceivedEvent;
+          tsc.DisconnectedEvent -= TelClient_DisconnectedEvent;
+        }
 
-          // Every Disconnect cleared StayConnected, so all clients just closed are removed.
-          telnetClients.RemoveAll(x => !x.StayConnected);
+        // Every Disconnect cleared StayConnected, so all clients just closed are removed.
+        telnetClients.RemoveAll(x => !x.StayConnected);
+      }
     }
     #region Events
       public event DataReceivedHandler DataReceivedEvent;

@@ -140,6 +140,31 @@ namespace ARAS.TioTestTool
         }
 
         [Fact]
+        public void ServerDisconnectsManyClients()
+        {
+            int port = FreePort();
+            var server = new TelnetServer(port);
+            var states = new ConcurrentQueue<ConnectionState>();
+            server.ConnectedEvent += s => states.Enqueue(s);
+            var peers = new TcpClient[40];
+            try
+            {
+                server.StartListening();
+                WaitFor(() => states.Contains(ConnectionState.Listening));
+                for (int i = 0; i < peers.Length; i++) peers[i] = new TcpClient("127.0.0.1", port);
+                WaitFor(() => server.ConnectingCount == peers.Length);
+                // Each client that DisConnect closes removes itself on its own thread while the list is walked.
+                server.DisConnect();
+                WaitFor(() => server.ConnectingCount == 0);
+            }
+            finally
+            {
+                server.DisConnect();
+                foreach (var peer in peers) peer?.Dispose();
+            }
+        }
+
+        [Fact]
         public void ServerLogsWhyItCannotListen()
         {
             var holder = new TcpListener(IPAddress.Any, 0);
