@@ -11,7 +11,6 @@ namespace ARAS.TioTestTool
   public partial class ItemTelnetClient : UserControl
   {
     TelnetClient tClient;
-    ITioConnection connection;
     MessageDumpWindow logDump;
 
     /// <summary>
@@ -102,9 +101,6 @@ namespace ARAS.TioTestTool
 
     private void Bt_Connect_Click(object sender, RoutedEventArgs e)
     {
-      Int32 Port = 0;
-      Int32.TryParse(Tb_Port.Text, out Port);
-
       // Tag is "connect" from the markup and is switched by the state handler, so a click follows
       // the last reported state.
       if (((Button)sender).Tag.ToString() == "connect")

@@ -13,7 +13,6 @@ namespace ARAS.TioTestTool
 
 
     TelnetServer tServer;
-    ITioConnection connection;
     MessageDumpWindow logDump;
     /// <summary>
     /// Same object as the DataContext, exposed through the connection interface.
@@ -93,9 +92,6 @@ namespace ARAS.TioTestTool
 
     private void Bt_Connect_Click(object sender, RoutedEventArgs e)
     {
-      Int32 Port = 0;
-      Int32.TryParse(Tb_Port.Text, out Port);
-
       // The Tag is switched to "disconnect" only after the listener reports Listening.
       if (((Button)sender).Tag.ToString() == "connect")
       {
