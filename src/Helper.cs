@@ -103,7 +103,7 @@ namespace ARAS.TioTestTool
             
             XElement Templates = new XElement("Templates");
             XElement Template = new XElement("Template", 
-                new XAttribute("Id", "00000000-0000-0000-0000-000000000000"), 
+                new XAttribute("Id", Guid.Empty), 
                 new XAttribute("Name", "Default"));
 
             XElement MessagesElem = new XElement("Messages");

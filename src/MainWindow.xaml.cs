@@ -54,7 +54,7 @@ namespace ARAS.TioTestTool
             {
                 // A template with the empty Guid is used when present; otherwise the first saved
                 // template is loaded.
-                var template = templates.FirstOrDefault(x => x.Id.ToString() == "00000000-0000-0000-0000-000000000000");
+                var template = templates.FirstOrDefault(x => x.Id == Guid.Empty);
                 if (template == null)
                 {
                     template = templates[0];
