@@ -65,10 +65,10 @@ namespace ARAS.TioTestTool
                   {
                     // The count is read on the UI thread while the server's threads may still be
                     // changing the list.
-                    int j = tServer.ConnectingCount;
-                    if (j == 0) Tb_StateDiscription.Text = "Geen clients verbonden";
-                    else if (j == 1) Tb_StateDiscription.Text = "1 client verbonden";
-                    else Tb_StateDiscription.Text = string.Format("{0} clients verbonden", tServer.ConnectingCount);
+                    int count = tServer.ConnectedCount;
+                    if (count == 0) Tb_StateDiscription.Text = "Geen clients verbonden";
+                    else if (count == 1) Tb_StateDiscription.Text = "1 client verbonden";
+                    else Tb_StateDiscription.Text = string.Format("{0} clients verbonden", tServer.ConnectedCount);
 
 
                     if (State == ConnectionState.StopedListening)

@@ -31,7 +31,7 @@ namespace ARAS.TioTestTool
     /// <summary>
     /// Counts clients that have not yet reported a disconnect.
     /// </summary>
-    internal int ConnectingCount { get { return telnetClients.Count; } }
+    internal int ConnectedCount { get { return telnetClients.Count; } }
     public int ListenerPort
     {
       get { return _ListenerPort; }

@@ -152,10 +152,10 @@ namespace ARAS.TioTestTool
                 server.StartListening();
                 WaitFor(() => states.Contains(ConnectionState.Listening));
                 for (int i = 0; i < peers.Length; i++) peers[i] = new TcpClient("127.0.0.1", port);
-                WaitFor(() => server.ConnectingCount == peers.Length);
+                WaitFor(() => server.ConnectedCount == peers.Length);
                 // Each client that DisConnect closes removes itself on its own thread while the list is walked.
                 server.DisConnect();
-                WaitFor(() => server.ConnectingCount == 0);
+                WaitFor(() => server.ConnectedCount == 0);
             }
             finally
             {
