@@ -18,7 +18,7 @@ namespace ARAS.TioTestTool
     TcpClient tcpClient;
     Boolean started = false;
     /// <summary>
-    /// Written by the connection thread; ConnectionState holds the last value reported to
+    /// Written by the connection thread; reportedState holds the last value reported to
     /// listeners.
     /// </summary>
     private ConnectionState _State;
@@ -80,7 +80,7 @@ namespace ARAS.TioTestTool
     #endregion
 
 
-    internal ConnectionState ConnectionState;
+    internal ConnectionState reportedState;
 
 
     /// <summary>
@@ -98,9 +98,9 @@ namespace ARAS.TioTestTool
           // UI.
           DisConnect();
         }
-        if (this.ConnectionState != _State)
+        if (this.reportedState != _State)
         {
-          this.ConnectionState = _State;
+          this.reportedState = _State;
           CreateConnectedEvent();
         }
         Thread.Sleep(100);
@@ -214,9 +214,9 @@ namespace ARAS.TioTestTool
         }
 
         // The checking thread may already have stopped, so the final state is reported here.
-        if (this.ConnectionState != _State)
+        if (this.reportedState != _State)
         {
-          this.ConnectionState = _State;
+          this.reportedState = _State;
           CreateConnectedEvent();
         }
       }
