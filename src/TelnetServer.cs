@@ -94,7 +94,7 @@ namespace ARAS.TioTestTool
 
             TelnetServerClient clientConnection = new TelnetServerClient(client);
 
-            // Client threads remove themselves from this list, so every use of it locks it.
+            // Client threads remove themselves from this list, so every change or walk of it locks it.
             lock (telnetClients) telnetClients.Add(clientConnection);
             clientConnection.DataReceivedEvent += TelClient_DataReceivedEvent;
             clientConnection.DisconnectedEvent += TelClient_DisconnectedEvent;
